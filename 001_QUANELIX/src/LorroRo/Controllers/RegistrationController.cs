@@ -234,7 +234,7 @@ namespace QUANELIX.LorroRo.Controllers
 		static X509Certificate2 SignIt(X509Certificate2 subordinate, X509Certificate2 CA)
 		{
 			CertificateSigningRequest signReq = new CertificateSigningRequest();
-			signReq.KeySpecification = KeyNumber.Signature;
+			signReq.KeySpecification = (int)KeyNumber.Signature;
 			signReq.Certificate = subordinate;
 			// The signed certificate keeps the subordinate's validity span of 365 days.
 			signReq.ExpirationLength = subordinate.NotAfter - subordinate.NotBefore;
