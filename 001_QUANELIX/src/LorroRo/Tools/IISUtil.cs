@@ -21,12 +21,12 @@ namespace QUANELIX.LorroRo.Tools
         /// </summary>
         public static X509Certificate2 GetSSLServerCertificate(string url)
         {
-            X509Certificate presented = null;
+            X509Certificate2 presented = null;
             try
             {
                 Uri uri = new Uri(url);
                 using (TcpClient client = new TcpClient(uri.Host, uri.Port))
-                using (SslStream ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => { presented = certificate; return true; }))
+                using (SslStream ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => { presented = new X509Certificate2(certificate.GetRawCertData()); return true; }))
                 {
                     ssl.AuthenticateAsClient(uri.Host);
                 }
@@ -35,7 +35,7 @@ namespace QUANELIX.LorroRo.Tools
             {
                 Logging.GetLogger().Error("Could not read SSL server certificate of <{0}>: {1}", url, ex.Message);
             }
-            return presented == null ? null : new X509Certificate2(presented);
+            return presented;
         }
 
         /// <summary>
