@@ -10,10 +10,13 @@ cd "$RUN/pki"
 if [ ! -f instca.crt ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 7305 -subj "/CN=DalroToMobilePrint Instance CA" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=keyCertSign,cRLSign,digitalSignature" -keyout instca.key -out instca.crt 2>/dev/null
+    for f in /usr/share/.mono/certs/Trust/*; do
+        openssl x509 -inform DER -in "$f" -noout -subject 2>/dev/null | grep -q "DalroToMobilePrint Instance CA" && rm -f "$f"
+    done
     certmgr -add -c -m Root instca.crt >/dev/null
-    "$(dirname "$0")/setting.sh" CADNName "CN=DalroToMobilePrint Instance CA"
-    "$(dirname "$0")/setting.sh" CAHashString "$(openssl x509 -in instca.crt -noout -fingerprint -sha1 | sed 's/.*=//; s/://g')"
 fi
+"$(dirname "$0")/setting.sh" CADNName "CN=DalroToMobilePrint Instance CA"
+"$(dirname "$0")/setting.sh" CAHashString "$(openssl x509 -in instca.crt -noout -fingerprint -sha1 | sed 's/.*=//; s/://g')"
 printf 'keyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=clientAuth,1.3.6.1.4.1.20697.2.1\n' > device.ext
 for email in "$@"; do
     openssl req -newkey rsa:2048 -nodes -subj "/CN=$email" -keyout "$RUN/certs/$email.key" -out "$RUN/certs/$email.csr" 2>/dev/null

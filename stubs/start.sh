@@ -54,15 +54,7 @@ echo "== FENTELIO stand-in (https://api.*.example on 127.0.0.1:443)"
 grep -q "api.notification-service.example" /etc/hosts || \
     echo "127.0.0.1 api.vendor.example api.mobileprint.example api.notification-service.example" >> /etc/hosts
 FENTELIO="dotnet $STUBS/fentelio/bin/Debug/net10.0/Fentelio.dll"
-# a finished registration of this server: its client certificate in LocalMachine\My, with its key
-mkdir -p "$RUN/certs/server"
-openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=admin@dalroto.example" -keyout "$RUN/certs/server/client.key" -out "$RUN/certs/server/self.crt" 2>/dev/null
-$FENTELIO issue "$RUN/fentelio" "$RUN/certs/server/self.crt" "$RUN/certs/server/client.crt"
-openssl pkcs12 -export -legacy -passout pass:quanelix -in "$RUN/certs/server/client.crt" -inkey "$RUN/certs/server/client.key" -out "$RUN/certs/server/client.pfx"
-for f in /usr/share/.mono/certs/My/*; do
-    [ -f "$f" ] && openssl x509 -inform DER -in "$f" -noout -issuer 2>/dev/null | grep -q "DalroTo Notification Service CA" && rm -f "$f"
-done
-certmgr -add -c -m -p quanelix My "$RUN/certs/server/client.pfx" >/dev/null
+"$STUBS/server-cert.sh"
 nohup $FENTELIO serve "$RUN/fentelio" "$RUN/pki/server.crt" "$RUN/pki/server.key" https://127.0.0.1:443 > "$RUN/logs/fentelio.log" 2>&1 &
 echo $! > "$RUN/fentelio.pid"
 
