@@ -53,10 +53,8 @@ slapd -f "$RUN/ldap/slapd.conf" -h "ldap://127.0.0.1:$LDAP_PORT/"
 echo "== FENTELIO stand-in (https://api.*.example on 127.0.0.1:443)"
 grep -q "api.notification-service.example" /etc/hosts || \
     echo "127.0.0.1 api.vendor.example api.mobileprint.example api.notification-service.example" >> /etc/hosts
-FENTELIO="dotnet $STUBS/fentelio/bin/Debug/net10.0/Fentelio.dll"
 "$STUBS/server-cert.sh"
-nohup $FENTELIO serve "$RUN/fentelio" "$RUN/pki/server.crt" "$RUN/pki/server.key" https://127.0.0.1:443 > "$RUN/logs/fentelio.log" 2>&1 &
-echo $! > "$RUN/fentelio.pid"
+"$STUBS/fentelio.sh"
 
 echo "== LorroRo deployed to $RUN/www/LorroRo"
 APP=$RUN/www/LorroRo
@@ -79,5 +77,4 @@ for i in $(seq 1 120); do
     sleep 1
 done
 [ "$code" = 401 ] || { echo "LorroRo did not start (last answer $code)"; tail -20 "$RUN/logs/fastcgi.log"; exit 1; }
-curl -s -o /dev/null https://api.vendor.example/fentelio/v1/validate || { echo "FENTELIO stand-in did not start"; cat "$RUN/logs/fentelio.log"; exit 1; }
 echo "LorroRo: $URL/v1/   device certificates: $RUN/certs/<email>.crt/.key   logs: $RUN/logs"

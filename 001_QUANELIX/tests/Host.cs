@@ -47,10 +47,26 @@ namespace QUANELIX.Tests
             return Tuple.Create(status, output);
         }
 
+        /// <summary>A JSON POST request with curl: status and response.</summary>
+        public static Tuple<int, string> Post(string path, string json)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, json);
+            try { return Curl(path, null, "-H 'Content-Type: application/json' -d @" + file); }
+            finally { File.Delete(file); }
+        }
+
+        /// <summary>Runs a script of stubs/.</summary>
+        public static void Stub(string script, string arguments = "")
+        {
+            var result = Exec(Path.Combine(Root, "stubs", script), arguments);
+            Assert.True(result.Item1 == 0, result.Item2);
+        }
+
         /// <summary>Sets a Web.config value of the deployed app and waits for the restart that follows.</summary>
         public static void Setting(string key, string value)
         {
-            Assert.Equal(0, Exec(Path.Combine(Root, "stubs/setting.sh"), key + " '" + value + "'").Item1);
+            Stub("setting.sh", key + " '" + value + "'");
             WaitForApp();
         }
 

@@ -52,7 +52,12 @@ app.MapPost("/fentelio/v1/TPMPSRegistration", async (HttpContext context) =>
     {
         state.Holders.TryGetValue(domain, out string holder);
         bool inUse = holder != null && holder != keyId;
-        if (isNewCert)
+        state.Pending.TryGetValue(keyId, out Pending earlier);
+        if (earlier != null && earlier.Refused)
+        {
+            answer = new { status = 5u };
+        }
+        else if (isNewCert)
         {
             Pending pending = new Pending { Domain = domain, Link = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) };
             state.Pending[keyId] = pending;
@@ -62,10 +67,6 @@ app.MapPost("/fentelio/v1/TPMPSRegistration", async (HttpContext context) =>
         else if (!state.Pending.TryGetValue(keyId, out Pending pending))
         {
             answer = null;
-        }
-        else if (pending.Refused)
-        {
-            answer = new { status = 5u };
         }
         else if (!pending.Validated)
         {
