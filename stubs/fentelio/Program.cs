@@ -156,20 +156,15 @@ X509Certificate2 Sign(X509Certificate2 cert)
     return request.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddYears(2), RandomNumberGenerator.GetBytes(16));
 }
 
-X509Certificate2 SelfSigned(string subject, RSA key)
-{
-    CertificateRequest request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    request.CertificateExtensions.Add(new X509BasicConstraintsExtension(subject == CaName, false, 0, true));
-    return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddYears(10));
-}
-
 X509Certificate2 LoadOrCreateCa()
 {
     string file = Path.Combine(data, "ca.pfx");
     if (!File.Exists(file))
     {
         using RSA key = RSA.Create(2048);
-        File.WriteAllBytes(file, SelfSigned(CaName, key).Export(X509ContentType.Pkcs12));
+        CertificateRequest request = new CertificateRequest(CaName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        File.WriteAllBytes(file, request.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddYears(10)).Export(X509ContentType.Pkcs12));
     }
     return X509CertificateLoader.LoadPkcs12FromFile(file, null, X509KeyStorageFlags.Exportable);
 }
