@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace QUANELIX.Tests
@@ -13,9 +12,9 @@ namespace QUANELIX.Tests
     {
         static readonly string Program = Path.Combine(Host.Root, "002_QUANELIX/src/DorvaVik/bin/Debug/net48/DorvaVik.exe");
 
-        static Tuple<int, string> DorvaVik(string arguments, string program = null)
+        static Tuple<int, string> DorvaVik(string arguments)
         {
-            return Host.Exec("mono", (program ?? Program) + " " + arguments);
+            return Host.Exec("mono", Program + " " + arguments);
         }
 
         [Fact]
@@ -39,23 +38,16 @@ namespace QUANELIX.Tests
         }
 
         [Fact]
-        public void FailsWhenTheServiceCannotBeReached()
+        public void FailsWhenTheServiceIsStopped()
         {
-            string copy = Path.Combine(Path.GetTempPath(), "dorvavik-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(copy);
+            Host.Exec("/bin/sh", "-c \"kill $(cat " + Host.Run + "/fentelio.pid)\"");
             try
             {
-                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Program)))
-                {
-                    File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-                }
-                string config = Path.Combine(copy, "DorvaVik.exe.config");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("https://api.notification-service.example/", "https://127.0.0.1:1/"));
-                Assert.Equal(1, DorvaVik("alice@dalroto.example", Path.Combine(copy, "DorvaVik.exe")).Item1);
+                Assert.Equal(1, DorvaVik("alice@dalroto.example").Item1);
             }
             finally
             {
-                Directory.Delete(copy, true);
+                Host.Stub("fentelio.sh");
             }
         }
     }

@@ -52,10 +52,20 @@ namespace QUANELIX.Tests
         }
 
         [Fact]
-        public void FailsWithoutArgumentOrServer()
+        public void FailsWithoutArgumentOrWithLorroRoStopped()
         {
             Assert.Equal(8, Host.Exec("mono", Program).Item1);
-            Assert.Equal(4, Host.Exec("mono", Program + " https://localhost:1/").Item1);
+            string nginx = "-c " + Path.Combine(Host.Run, "nginx.conf");
+            Host.Exec("nginx", nginx + " -s stop");
+            System.Threading.Thread.Sleep(1000);
+            try
+            {
+                Assert.Equal(4, Host.Exec("mono", Program + " https://localhost:8443/").Item1);
+            }
+            finally
+            {
+                Assert.Equal(0, Host.Exec("nginx", nginx).Item1);
+            }
         }
     }
 }
