@@ -36,7 +36,7 @@ cp $CA/tlsca.crt $CA/tlsca.key .
 openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout server.key -out server.csr 2>/dev/null
 printf 'subjectAltName=DNS:localhost,DNS:api.vendor.example,DNS:api.mobileprint.example,DNS:api.notification-service.example,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > server.ext
 openssl x509 -req -in server.csr -CA tlsca.crt -CAkey tlsca.key -CAcreateserial -days 3650 -extfile server.ext -out server.crt 2>/dev/null
-mkdir -p /usr/share/.mono/certs/My /usr/share/.mono/certs/AuthRoot /usr/share/.mono/certs/Root
+mkdir -p /usr/share/.mono/certs/My /usr/share/.mono/certs/AuthRoot
 
 echo "== directory (slapd on ldap://127.0.0.1:$LDAP_PORT)"
 for u in alice bob carol dave; do

@@ -46,6 +46,9 @@ namespace System.DirectoryServices.AccountManagement
     /// </summary>
     public class PrincipalContext
     {
+        // the schema of each directory server, read once
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, LdapSchema> schemas = new System.Collections.Concurrent.ConcurrentDictionary<string, LdapSchema>();
+
         public PrincipalContext(ContextType contextType, string name, string container, ContextOptions options)
         {
             ContextType = contextType;
@@ -70,7 +73,7 @@ namespace System.DirectoryServices.AccountManagement
                 string[] hostPort = (Name ?? "localhost").Split(':');
                 connection.SecureSocketLayer = (Options & ContextOptions.SecureSocketLayer) != 0;
                 connection.Connect(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : (connection.SecureSocketLayer ? LdapConnection.DEFAULT_SSL_PORT : LdapConnection.DEFAULT_PORT));
-                LdapSchema schema = connection.FetchSchema(connection.GetSchemaDN());
+                LdapSchema schema = schemas.GetOrAdd(Name ?? "", server => connection.FetchSchema(connection.GetSchemaDN()));
                 List<Principal> found = new List<Principal>();
                 LdapSearchResults results = connection.Search(searchBase, scope, filter, null, false);
                 while (results.hasMore())
