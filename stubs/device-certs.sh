@@ -5,6 +5,7 @@
 # for each email given: $QUANELIX_RUN/certs/<email>.crt and .key. Their usage extension is not marked
 # critical as the job marks it: Mono's chain building rejects a critical extended key usage.
 set -euo pipefail
+STUBS=$(cd "$(dirname "$0")" && pwd)
 RUN=${QUANELIX_RUN:-/tmp/quanelix}
 cd "$RUN/pki"
 if [ ! -f instca.crt ]; then
@@ -15,8 +16,8 @@ if [ ! -f instca.crt ]; then
     done
     certmgr -add -c -m Root instca.crt >/dev/null
 fi
-"$(dirname "$0")/setting.sh" CADNName "CN=DalroToMobilePrint Instance CA"
-"$(dirname "$0")/setting.sh" CAHashString "$(openssl x509 -in instca.crt -noout -fingerprint -sha1 | sed 's/.*=//; s/://g')"
+"$STUBS/setting.sh" CADNName "CN=DalroToMobilePrint Instance CA"
+"$STUBS/setting.sh" CAHashString "$(openssl x509 -in instca.crt -noout -fingerprint -sha1 | sed 's/.*=//; s/://g')"
 printf 'keyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=clientAuth,1.3.6.1.4.1.20697.2.1\n' > device.ext
 for email in "$@"; do
     openssl req -newkey rsa:2048 -nodes -subj "/CN=$email" -keyout "$RUN/certs/$email.key" -out "$RUN/certs/$email.csr" 2>/dev/null

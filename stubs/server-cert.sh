@@ -1,7 +1,8 @@
 #!/bin/bash
 # Stands in for a finished registration of this server on Windows: the FENTELIO stand-in's CA issues
 # this server a client certificate, which goes into LocalMachine\My with its key. Registration step 1
-# removes it again, as it removes every earlier client certificate.
+# removes it again, as it removes every earlier client certificate. A running LorroRo is restarted, as
+# IIS restarts it when step 2 saves Web.config, so that it opens the store and FENTELIO anew.
 set -euo pipefail
 STUBS=$(cd "$(dirname "$0")" && pwd)
 RUN=${QUANELIX_RUN:-/tmp/quanelix}
@@ -17,6 +18,14 @@ for attempt in 1 2 3 4 5; do
         [ -f "$f" ] && openssl x509 -inform DER -in "$f" -noout -issuer 2>/dev/null | grep -q "DalroTo Notification Service CA" && rm -f "$f"
     done
     certmgr -add -c -m -p quanelix My "$S/client.pfx" >/dev/null
-    csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine); s.Open(0); foreach (var c in s.Certificates) if (c.Issuer.Contains("DalroTo Notification Service CA") && c.HasPrivateKey) print("KEY");' 2>/dev/null | grep -q KEY && exit 0
+    csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine); s.Open(0); foreach (var c in s.Certificates) if (c.Issuer.Contains("DalroTo Notification Service CA") && c.HasPrivateKey) print("KEY");' 2>/dev/null | grep -q KEY && break
+    [ $attempt = 5 ] && { echo "the server's client certificate could not be stored with its key" >&2; exit 1; }
 done
-echo "the server's client certificate could not be stored with its key" >&2; exit 1
+APP="fastcgi-mono-server4.exe /applications=/LorroRo"
+pkill -f "$APP" || exit 0
+while pgrep -f "$APP" >/dev/null; do sleep 0.2; done
+for i in $(seq 1 120); do
+    [ "$(curl -s -o /dev/null -w '%{http_code}' "https://localhost:${LORRORO_PORT:-8443}/LorroRo/v1/printJobList")" = 401 ] && exit 0
+    sleep 1
+done
+echo "LorroRo did not start again" >&2; exit 1
