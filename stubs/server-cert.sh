@@ -24,8 +24,4 @@ done
 APP="fastcgi-mono-server4.exe /applications=/LorroRo"
 pkill -f "$APP" || exit 0
 while pgrep -f "$APP" >/dev/null; do sleep 0.2; done
-for i in $(seq 1 120); do
-    [ "$(curl -s -o /dev/null -w '%{http_code}' "https://localhost:${LORRORO_PORT:-8443}/LorroRo/v1/printJobList")" = 401 ] && exit 0
-    sleep 1
-done
-echo "LorroRo did not start again" >&2; exit 1
+exec "$STUBS/host/wait.sh"

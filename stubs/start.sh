@@ -71,10 +71,5 @@ nginx -c "$RUN/nginx.conf"
 nohup "$STUBS/host/fastcgi.sh" "$RUN" "$FCGI_PORT" > "$RUN/logs/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
 
-for i in $(seq 1 120); do
-    code=$(curl -s -o /dev/null -w '%{http_code}' "$URL/v1/printJobList" || true)
-    [ "$code" = 401 ] && break
-    sleep 1
-done
-[ "$code" = 401 ] || { echo "LorroRo did not start (last answer $code)"; tail -20 "$RUN/logs/fastcgi.log"; exit 1; }
+"$STUBS/host/wait.sh" || { tail -20 "$RUN/logs/fastcgi.log"; exit 1; }
 echo "LorroRo: $URL/v1/   device certificates: $RUN/certs/<email>.crt/.key   logs: $RUN/logs"
