@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -65,6 +66,28 @@ namespace QUANELIX.Tests
             finally
             {
                 Assert.Equal(0, Host.Exec("nginx", nginx).Item1);
+            }
+        }
+
+        [Fact]
+        public void RefusesAServerWhoseCertificateIsNotTrusted()
+        {
+            string dir = Path.Combine(Host.Run, "untrusted");
+            Directory.CreateDirectory(dir);
+            Assert.Equal(0, Host.Exec("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -keyout " + dir + "/key.pem -out " + dir + "/cert.pem").Item1);
+            using (Process server = Process.Start(new ProcessStartInfo("openssl", "s_server -quiet -www -accept 127.0.0.1:8444 -cert " + dir + "/cert.pem -key " + dir + "/key.pem") { UseShellExecute = false }))
+            {
+                try
+                {
+                    System.Threading.Thread.Sleep(1000);
+                    var result = Host.Exec("mono", Program + " https://localhost:8444/");
+                    Assert.Equal(4, result.Item1);
+                    Assert.Contains("Request failed", result.Item2);
+                }
+                finally
+                {
+                    server.Kill();
+                }
             }
         }
     }

@@ -52,7 +52,7 @@ namespace QUANELIX.FENTELIOUserSync
                 ServicePointManager.ServerCertificateValidationCallback =
                     delegate(object param0, X509Certificate param1, X509Chain param2, SslPolicyErrors param3)
                     {
-                        return true;
+                        return param3 == SslPolicyErrors.None;
                     };
 
                 string Destination = Url.GetLeftPart(UriPartial.Authority) + "/LorroRo/v1/FENTELIOSyncUsers";
