@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using QUANELIX.LorroRo.Tools;
+using QUANELIX.SharedRes.Classes;
 using Xunit;
 
 namespace QUANELIX.Tests
@@ -96,6 +99,18 @@ namespace QUANELIX.Tests
         {
             Assert.Equal("CN=localhost", IISUtil.GetSSLServerCertificate("https://localhost:8443/LorroRo").Subject);
             Assert.Null(IISUtil.GetSSLServerCertificate("https://localhost:1/LorroRo"));
+        }
+
+        class ServiceClient : FENTELIOCertWebClient
+        {
+            public HttpWebRequest Request(string url) { return (HttpWebRequest)GetWebRequest(new Uri(url)); }
+        }
+
+        [Fact]
+        public void UserSyncClientAttachesThisServersCertificateOnce()
+        {
+            var attached = (X509Certificate2)Assert.Single(new ServiceClient().Request("https://api.vendor.example/fentelio/v1/usersSync").ClientCertificates);
+            Assert.True(attached.HasPrivateKey);
         }
 
         [Fact]

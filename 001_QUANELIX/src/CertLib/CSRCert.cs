@@ -67,6 +67,7 @@ namespace CertLib
             IntPtr providerHandle = IntPtr.Zero;
             IntPtr kiPtr = IntPtr.Zero;
             IntPtr CertInfoPtr = IntPtr.Zero;
+            List<IntPtr> tmp = null;
 
             // Must stay directly before the try so the finally block is prepared before any native
             // handle is acquired.
@@ -119,10 +120,10 @@ namespace CertLib
 
                 if (request.Extensions != null)
                 {
-                    // Element 0 is the CERT_EXTENSIONS block; the other elements are the
-                    // allocations it points into.
-                    List<IntPtr> tmp = CertUtil.ConvertExtensions(request.Extensions);
-                    IntPtr extensionsPtr = tmp[0];
+                    // Element 0 is the CERT_EXTENSIONS block and element 1 the extension array
+                    // that rgExtension points to; the finally block frees them all.
+                    tmp = CertUtil.ConvertExtensions(request.Extensions);
+                    IntPtr extensionsPtr = tmp.Count > 1 ? tmp[1] : IntPtr.Zero;
 
                     certInfoStart.cExtension = (uint)(request.Extensions == null ? 0 : request.Extensions.Count);
                     certInfoStart.rgExtension = extensionsPtr;
@@ -177,11 +178,6 @@ namespace CertLib
             }
             finally
             {
-                if (kiPtr != IntPtr.Zero)
-                {
-                    NativeMethods.CryptReleaseContext(kiPtr, 0);
-                }
-
                 // The provider handle is released only if CryptAcquireContext set it.
                 if (providerHandle != IntPtr.Zero)
                 {
@@ -196,6 +192,14 @@ namespace CertLib
                 if (CertInfoPtr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(CertInfoPtr);
+                }
+
+                if (tmp != null)
+                {
+                    foreach (IntPtr mem in tmp)
+                    {
+                        Marshal.FreeHGlobal(mem);
+                    }
                 }
             }
         }

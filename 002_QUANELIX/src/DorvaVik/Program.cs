@@ -32,9 +32,12 @@ namespace QUANELIX.DorvaVik
                 var numberOfJobs = 0;
                 if (args.Length > 1)
                 {
-                    // A non-numeric or out-of-range count throws here, outside the try block, so
-                    // it is not mapped to an exit code.
-                    numberOfJobs = Convert.ToInt32(args[1]);
+                    // A non-numeric or out-of-range count is an invalid command line.
+                    if (!int.TryParse(args[1], out numberOfJobs))
+                    {
+                        ShowHelp();
+                        System.Environment.Exit((int)NotificationExitCodes.EXITCODE_INVALID_COMMANDLINE);
+                    }
                 }
 
                 var uri = String.Format("{0}printjobReady?email={1}&njobs={2}", SharedConstants.FentelioUriBase, Uri.EscapeDataString(email), numberOfJobs);

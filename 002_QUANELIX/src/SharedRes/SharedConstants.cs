@@ -31,27 +31,29 @@ namespace QUANELIX.SharedRes
             {
                 if (_FentelioUriBase == null)
                 {
-                    // Default base, used when TPNSURL is missing or empty.
-                    _FentelioUriBase = "https://api.notification-service.example/fentelio/v1/";
+                    // Default base, used when TPNSURL is missing or empty. The value is built in a
+                    // local and published once, so another thread never sees a part-built one.
+                    string uriBase = "https://api.notification-service.example/fentelio/v1/";
 
                     string fentelioUrlFromConfig = ConfigurationManager.AppSettings["TPNSURL"];
                     if (!string.IsNullOrEmpty(fentelioUrlFromConfig))
                     {
-                        _FentelioUriBase = fentelioUrlFromConfig;
+                        uriBase = fentelioUrlFromConfig;
 
                         // Ensures a trailing slash so the path suffix and request names append
                         // cleanly. Both checks ignore case.
-                        if (!_FentelioUriBase.EndsWith("/", true, null))
+                        if (!uriBase.EndsWith("/", true, null))
                         {
-                            _FentelioUriBase += "/";
+                            uriBase += "/";
                         }
 
-                        if (!_FentelioUriBase.EndsWith("fentelio/v1/", true, null))
+                        if (!uriBase.EndsWith("fentelio/v1/", true, null))
                         {
-                            _FentelioUriBase += "fentelio/v1/";
+                            uriBase += "fentelio/v1/";
                         }
-                        SharedRes.Classes.Logging.GetLogger().Trace("using FENTELIO URL from web.config: {0}    actually given value was: {1}", _FentelioUriBase, fentelioUrlFromConfig);
+                        SharedRes.Classes.Logging.GetLogger().Trace("using FENTELIO URL from web.config: {0}    actually given value was: {1}", uriBase, fentelioUrlFromConfig);
                     }
+                    _FentelioUriBase = uriBase;
                 }
                 return _FentelioUriBase;
             }

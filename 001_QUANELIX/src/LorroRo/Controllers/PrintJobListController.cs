@@ -60,7 +60,7 @@ namespace QUANELIX.LorroRo.Controllers
 				string email = DetermineUser();
 
 				// An empty identity gives 400 here, while the other actions answer 500 for the
-				// same case.
+				// same case. The catch below passes it on unchanged.
 				if (String.IsNullOrEmpty(email)) {
 					throw new HttpResponseException(HttpStatusCode.BadRequest);
 				}
@@ -68,6 +68,9 @@ namespace QUANELIX.LorroRo.Controllers
 				// UserNotAllowedException from the repository becomes 403; any other failure
 				// becomes a bare 500 with no body.
 				return repository.GetAll(email);
+			} catch (HttpResponseException)
+			{
+				throw;
 			} catch (UserNotAllowedException exp)
 			{
 				Logging.GetLogger().Warn("Exception in printJobList: {0}", exp.ToString());

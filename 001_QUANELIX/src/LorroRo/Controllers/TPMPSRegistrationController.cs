@@ -246,9 +246,8 @@ namespace QUANELIX.LorroRo.Controllers
                     // generated for this request is deleted again.
                     Byte[] response = fentelioClient.UploadData("https://api.vendor.example/fentelio/v1/TPMPSRegistration", encoding.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(regData)));
 
-                    // The reply is decoded with the system default code page although the request
-                    // is sent as UTF-8.
-                    objResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<TPMPSRegistrationResponseDTO>(System.Text.Encoding.Default.GetString(response));
+                    // The reply is decoded as UTF-8, like the request.
+                    objResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<TPMPSRegistrationResponseDTO>(encoding.GetString(response));
                 }
                 catch (WebException ex)
                 {

@@ -140,8 +140,8 @@ namespace QUANELIX.LorroRo.Controllers
                 Logging.GetLogger().Trace("FENTELIOSyncUsers sending request to <{0}> with content {1}", "https://api.vendor.example/fentelio/v1/usersSync", Newtonsoft.Json.JsonConvert.SerializeObject(usersSyncReq));
                 client.Headers.Add("Content-Type", "application/json");
                 Byte[] response = client.UploadData("https://api.vendor.example/fentelio/v1/usersSync", encoding.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(usersSyncReq)));
-                objResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<UsersSyncResponseDTO>(System.Text.Encoding.Default.GetString(response));
-                Logging.GetLogger().Trace("FENTELIOSyncUsers result: <{0}>", System.Text.Encoding.Default.GetString(response));
+                objResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<UsersSyncResponseDTO>(encoding.GetString(response));
+                Logging.GetLogger().Trace("FENTELIOSyncUsers result: <{0}>", encoding.GetString(response));
 
             }
             catch (WebException ex)
@@ -153,6 +153,10 @@ namespace QUANELIX.LorroRo.Controllers
             {
                 Logging.GetLogger().Error("Fatal error while asking FENTELIO for auth: " + ex.ToString());
                 return new HttpResponseMessage(HttpStatusCode.InternalServerError);
+            }
+            finally
+            {
+                client.Dispose();
             }
 
             // and just fill in DTO for web.client in TPS (or whatever client...)

@@ -83,7 +83,7 @@ namespace QUANELIX.SharedRes.Classes
  
                 // Now that we know the size, we can allocate memory
                 pData = Marshal.AllocHGlobal((int)iNeededSize);
-                if (1 != (res = XcvData(hPrinter, sDataNameUlis, pInput, iSizeInput, pData, iNeededSize, out iNeededSize, out iStatus)))
+                if (1 != (res = XcvData(hPrinter, sDataNameUlis, pInput, iSizeInput, pData, iNeededSize, out iNeededSize, out iStatus)) || iStatus != 0)
                 {
                     Logging.GetLogger().Error(
                         "2. XcvData call to '{0}' failed with error code '{1}' and status '{2}'. dwNeededSize: {3}.", 

@@ -69,9 +69,6 @@ namespace QUANELIX.SharedRes.Classes
                 {
                     throw new QuanelixException("no pending certificate found.", new System.Collections.Generic.KeyNotFoundException("No certificate matching the search criteria could be found."));
                 }
-
-                // any authentification will do: client, email, code signing
-                (request as HttpWebRequest).ClientCertificates.Add(certSelector_.FirstOrDefaultMatchingCertificate());
             }
             catch (Exception ex_)
             {
