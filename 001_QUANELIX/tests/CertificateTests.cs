@@ -171,5 +171,23 @@ namespace QUANELIX.Tests
             generator.DeleteKeyContainer();
             Assert.Throws<CryptographicException>(() => new RSACryptoServiceProvider(existing));
         }
+
+        [Fact]
+        public void GeneratorKeepsAKeyWhoseCrtValueBeginsWithAZeroByte()
+        {
+            // a 1024-bit test key whose DP begins with a zero byte
+            const string zeroLedKey = "<RSAKeyValue><Modulus>wioM9aUbQc4i4YwP+vjBy2RV3GjyXxlyTn7RqZTStX/1mQ81pH4Vk5TeyZmJyNNyDQYRlwSL2i2U6Cqh8V4XRsiII0zHqF0JpsqOq8ICPSlaG8jRkmWgh9ua2kVDZHEJUAdf5jONk9vYIdsyOAkdVJ5VBJKlXGXyw0xVMmdtqN0=</Modulus><Exponent>AQAB</Exponent><P>8NrTP3uRdhgRWKmeYKYzTkhjMEEoz5WTTYnkO2wpTdbhM9qflpfLoEgyL8zvg0RFD/mYuniLBkbdO1duWJ1YQw==</P><Q>zl+fLwpY2L5zeHPesdfA59U5ebrhlG+o1X05uwRlR8wNqHi7740PgXWksYa2K9AXwwy+LsuHqfvHxNBqKkP4Xw==</Q><DP>AA8NniZZkr3Ow0bHUx63RH2gCJL7f5F5x7sQ4zLTj8FNrMWQ5GiFFDTwTjKunEmX+rkE4IbHAelihHExBbSEIQ==</DP><DQ>LqlMMrSiNg+JyDhap9dilIiPgEiS7J76i5rOzMxHoh4vEGKMC7PXR6wz2rfcxLc+SCm/bpEyUWrOVl/RQVEw/Q==</DQ><InverseQ>C9aXPLQBodugx85xu1/0Ay9ivT9ldevRXHWiVqnTVV9urN+mPyGPcmzYI6zH0hc1TFwuh6DfmeEi6swh7rBRSQ==</InverseQ><D>Sj6SHgw4U/1i0SQhqDIeyIthWZq3sy2jy+gqe9HwkH6RhymNtYyQ65HtbuFLEoPoBJrhdwHCCHeNjQlgS09TTo60KoGSWf5MBx2+7b8nsk1wQJulww/6NgYqV8M8U5JFn7o6XXzZomlnTGwnc4cCDt6rAzTVgr36zlsKrGj8UXE=</D></RSAKeyValue>";
+            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = "QuanelixZeroLedKey", Flags = CspProviderFlags.UseMachineKeyStore }))
+            {
+                key.FromXmlString(zeroLedKey);
+                key.PersistKeyInCsp = true;
+            }
+            CertificateGenerator generator = new CertificateGenerator(true, "QuanelixZeroLedKey");
+            X509Certificate2 cert = generator.CreateSelfSignedCertificate(new CertificateGenerationRequest { Subject = "admin@dalroto.example", ExpirationLength = TimeSpan.FromDays(1), KeySize = 1024 });
+            generator.DeleteKeyContainer();
+
+            Assert.True(cert.HasPrivateKey);
+            Assert.Equal(Convert.FromBase64String("AA8NniZZkr3Ow0bHUx63RH2gCJL7f5F5x7sQ4zLTj8FNrMWQ5GiFFDTwTjKunEmX+rkE4IbHAelihHExBbSEIQ=="), ((RSA)cert.PrivateKey).ExportParameters(true).DP);
+        }
     }
 }

@@ -1,6 +1,7 @@
 namespace CertLib
 {
     using System;
+    using System.IO;
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using Org.BouncyCastle.Asn1;
@@ -8,6 +9,7 @@ namespace CertLib
     using Org.BouncyCastle.Crypto;
     using Org.BouncyCastle.Crypto.Operators;
     using Org.BouncyCastle.Math;
+    using Org.BouncyCastle.Pkcs;
     using Org.BouncyCastle.Security;
     using Org.BouncyCastle.X509;
 
@@ -61,7 +63,17 @@ namespace CertLib
             // SHA-256 with RSA unless the request names another signature algorithm OID
             string algorithm = string.IsNullOrWhiteSpace(request.SignatureAlgorithm) ? "1.2.840.113549.1.1.11" : request.SignatureAlgorithm;
             Org.BouncyCastle.X509.X509Certificate certificate = generator.Generate(new Asn1SignatureFactory(algorithm, keys.Private));
-            return new X509Certificate2(certificate.GetEncoded()).CopyWithPrivateKey(rsa);
+
+            // The key travels in a PKCS#12 encoded here: CopyWithPrivateKey under Mono drops a key
+            // when one of its CRT values begins with a zero byte that DER leaves out (about one
+            // key in a hundred).
+            Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
+            pfx.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+            using (MemoryStream stream = new MemoryStream())
+            {
+                pfx.Save(stream, new char[0], new SecureRandom());
+                return new X509Certificate2(stream.ToArray(), string.Empty, X509KeyStorageFlags.Exportable);
+            }
         }
 
         /// <summary>
