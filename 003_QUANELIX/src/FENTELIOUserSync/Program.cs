@@ -50,9 +50,9 @@ namespace QUANELIX.FENTELIOUserSync
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback =
-                    delegate(object param0, X509Certificate param1, X509Chain param2, SslPolicyErrors param3)
+                    delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                     {
-                        return param3 == SslPolicyErrors.None;
+                        return sslPolicyErrors == SslPolicyErrors.None;
                     };
 
                 string Destination = Url.GetLeftPart(UriPartial.Authority) + "/LorroRo/v1/FENTELIOSyncUsers";
@@ -64,19 +64,19 @@ namespace QUANELIX.FENTELIOUserSync
 
                 switch(responseDTO.status)
                 {
-                    case (uint) UsersSyncResponseDTO.NoError:
+                    case UsersSyncResponseDTO.NoError:
                         Console.WriteLine("\nSuccess: {0} users synced", responseDTO.syncedUsersCount);
                         Logging.GetLogger().Info("Success: {0}", JsonConvert.SerializeObject(responseDTO));
                         exitCode = UsersSyncExitCodes.EXITCODE_NOERROR;
                         break;
 
-                    case (uint) UsersSyncResponseDTO.ErrUnknown:
+                    case UsersSyncResponseDTO.ErrUnknown:
                         Console.WriteLine("\nRequest failed. LorroRo-Server returned error. ({0} users synced)", responseDTO.syncedUsersCount);
                         Logging.GetLogger().Error("Request failed: {0}", JsonConvert.SerializeObject(responseDTO));
                         exitCode = UsersSyncExitCodes.EXITCODE_UPDATE_REQUEST_FAILED;
                         break;
 
-                    case (uint) UsersSyncResponseDTO.ErrDomainNotRegistered:
+                    case UsersSyncResponseDTO.ErrDomainNotRegistered:
                         Console.WriteLine("\nRequest failed. Domain is not registered properly. ({0} users synced)", responseDTO.syncedUsersCount);
                         Logging.GetLogger().Error("Request failed: {0}", JsonConvert.SerializeObject(responseDTO));
                         exitCode = UsersSyncExitCodes.EXITCODE_UPDATE_REQUEST_FAILED;
