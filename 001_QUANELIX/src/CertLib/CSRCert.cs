@@ -67,7 +67,7 @@ namespace CertLib
             IntPtr providerHandle = IntPtr.Zero;
             IntPtr kiPtr = IntPtr.Zero;
             IntPtr CertInfoPtr = IntPtr.Zero;
-            List<IntPtr> tmp = null;
+            List<IntPtr> extensionMemory = null;
 
             // Must stay directly before the try so the finally block is prepared before any native
             // handle is acquired.
@@ -122,10 +122,10 @@ namespace CertLib
                 {
                     // Element 0 is the CERT_EXTENSIONS block and element 1 the extension array
                     // that rgExtension points to; the finally block frees them all.
-                    tmp = CertUtil.ConvertExtensions(request.Extensions);
-                    IntPtr extensionsPtr = tmp.Count > 1 ? tmp[1] : IntPtr.Zero;
+                    extensionMemory = CertUtil.ConvertExtensions(request.Extensions);
+                    IntPtr extensionsPtr = extensionMemory.Count > 1 ? extensionMemory[1] : IntPtr.Zero;
 
-                    certInfoStart.cExtension = (uint)(request.Extensions == null ? 0 : request.Extensions.Count);
+                    certInfoStart.cExtension = (uint)request.Extensions.Count;
                     certInfoStart.rgExtension = extensionsPtr;
                 }
 
@@ -194,9 +194,9 @@ namespace CertLib
                     Marshal.FreeHGlobal(CertInfoPtr);
                 }
 
-                if (tmp != null)
+                if (extensionMemory != null)
                 {
-                    foreach (IntPtr mem in tmp)
+                    foreach (IntPtr mem in extensionMemory)
                     {
                         Marshal.FreeHGlobal(mem);
                     }
@@ -241,8 +241,6 @@ namespace CertLib
             }
 
             NativeMethods.CERT_EXTENSIONS extensionsStruct = new NativeMethods.CERT_EXTENSIONS();
-
-            extensionsStruct = new NativeMethods.CERT_EXTENSIONS();
             IntPtr extensionsPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.CERT_EXTENSIONS)));
             allMem.Add(extensionsPtr);
             extensionsStruct.cExtension = (uint)extensions.Count;
