@@ -110,7 +110,7 @@ namespace QUANELIX.LorroRo.Controllers
 				if (certsInStore.Count > 0) {
 					X509Certificate2Enumerator etor = certsInStore.GetEnumerator();
 					while(etor.MoveNext()) {
-						X509Certificate2 cert = (X509Certificate2)etor.Current;
+						X509Certificate2 cert = etor.Current;
 						// Thumbprint alone is not trusted; the subject must also match the
 						// configured name, case-insensitively.
 						if (String.Compare(cert.SubjectName.Name, CADN, true) == 0) {

@@ -442,7 +442,7 @@ namespace QUANELIX.LorroRo.Controllers
                     // The server-ssl certificate must match the website URL, otherwise eg chrome browsers will refuse 
                     // connection with ERR_CERT_COMMON_NAME_INVALID .
                     // If a match is NOT found in the certificate store we update the SSL cert according to current CA settings
-                    bool shouNotUpdateSSLCert = false;
+                    bool shouldNotUpdateSSLCert = false;
                     try
                     {
                         System.Configuration.KeyValueConfigurationElement tpmpsAllowSSLcertUpdateValue = rootWebConfig.AppSettings.Settings["AllowSSLCertUpdate"];
@@ -453,7 +453,7 @@ namespace QUANELIX.LorroRo.Controllers
                             {
                                 if (!bool.Parse(strValue))
                                 {
-                                    shouNotUpdateSSLCert = true;
+                                    shouldNotUpdateSSLCert = true;
                                     Logging.GetLogger().Trace("Check for matching SSL server certificate was disabled in web.config AllowSSLCertUpdate = {0}", strValue);
                                 }
                             }
@@ -463,7 +463,7 @@ namespace QUANELIX.LorroRo.Controllers
                     {
                         Logging.GetLogger().Trace("An error occured while trying to read the value for AllowSSLCertUpdate from the web.config. Please make sure that this value contains a valid bool setting");
                     }
-                    if (!shouNotUpdateSSLCert) 
+                    if (!shouldNotUpdateSSLCert) 
                     {
                         // update/create server-ssl cert to match the external TPMPS url
                         if (UpdateServerSSLCert(registrationModelRequest_.extUrl, store))
@@ -501,9 +501,7 @@ namespace QUANELIX.LorroRo.Controllers
             try
             {
                 bool local = Request.IsLocal();
-                WindowsIdentity windowsIdentity = null;
-
-                windowsIdentity = (WindowsIdentity)System.Threading.Thread.CurrentPrincipal.Identity;
+                WindowsIdentity windowsIdentity = (WindowsIdentity)System.Threading.Thread.CurrentPrincipal.Identity;
                 if ((windowsIdentity == null) || windowsIdentity.IsAnonymous || (windowsIdentity.IsSystem && !local) ||
                     (!windowsIdentity.IsAuthenticated || windowsIdentity.AuthenticationType != "Negotiate"))
                 {

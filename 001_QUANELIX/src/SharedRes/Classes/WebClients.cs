@@ -16,8 +16,7 @@ namespace QUANELIX.SharedRes.Classes
     {
         protected override WebRequest GetWebRequest(Uri address)
         {
-            WebRequest request;
-            request = base.GetWebRequest(address);
+            WebRequest request = base.GetWebRequest(address);
             Logging.GetLogger().Trace("webcertclient request to {0}", address);
 
             try
