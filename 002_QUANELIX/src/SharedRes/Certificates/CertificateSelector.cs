@@ -99,15 +99,14 @@ namespace QUANELIX.SharedRes.Certificates
 
         public X509Certificate2 FirstOrDefaultMatchingCertificate()
         {
-            IEnumerable<X509Certificate2> matching = MatchingCertificates();
-            return matching.FirstOrDefault();
+            return MatchingCertificates().FirstOrDefault();
         }
 
         /// <summary>
         /// Every set criterion must hold. A null SubjectName or IssuerName skips that filter.
         /// Throws instead of returning an empty sequence when nothing matches.
         /// </summary>
-        public IEnumerable<System.Security.Cryptography.X509Certificates.X509Certificate2> MatchingCertificates()
+        public IEnumerable<X509Certificate2> MatchingCertificates()
         {
             IEnumerable<X509Certificate2> cs = Store.Certificates.Cast<X509Certificate2>();
 
